@@ -197,6 +197,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders
             if (firstPersonObjects.gameObject.GetComponent<HandTracker>() == null) {
                 firstPersonObjects.gameObject.AddComponent<HandTracker>();
             }
+            if (character.GetComponent<VRInputTracker>() == null) {
+                character.AddComponent<VRInputTracker>();
+            }
             firstPersonObjects.RotateWithCrosshairs = false;
             firstPersonObjects.enabled = false;
 
@@ -235,6 +238,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders
             }
 
             var locomotion = character.GetComponent<UltimateCharacterLocomotion>();
+            locomotion.SetMovementType(typeof(Character.MovementTypes.FirstPersonVR));
         }
 
         /// <summary>

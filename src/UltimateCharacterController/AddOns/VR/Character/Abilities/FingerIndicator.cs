@@ -15,7 +15,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
     [DefaultStartType(AbilityStartType.Automatic)]
     [DefaultStopType(AbilityStopType.Automatic)]
     [DefaultItemStateIndex(0)]
-    [Utility.AllowDuplicateTypes]
+    [AllowDuplicateTypes]
     [Group("VR")]
     public class FingerIndicator : Ability
     {
@@ -139,6 +139,14 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Hands the finger pose and grip strength to the hand's animator.
+        /// </summary>
+        public override void Update()
+        {
+            m_HandAnimatorMonitor.SetFingerPose(GetStateIndex(), m_GripStrength);
         }
 
         /// <summary>

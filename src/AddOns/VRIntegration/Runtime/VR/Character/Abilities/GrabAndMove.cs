@@ -91,6 +91,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
         /// </summary>
         public override void UpdatePosition()
         {
+            m_CharacterLocomotion.DesiredMovement = m_PreviousPosition - GetHandPosition();
         }
 
         /// <summary>

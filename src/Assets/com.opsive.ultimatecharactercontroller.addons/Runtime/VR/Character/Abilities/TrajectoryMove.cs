@@ -219,7 +219,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
             lineRenderMaterial.color = materialColor;
 
             // The player is moving in the specified direction.
-            m_TargetDirection = m_AllowRotationalInput ? m_LookDirection : Vector3.forward;
+            m_TargetDirection = m_AllowRotationalChanges ? m_LookDirection : Vector3.forward;
             if (m_SurfaceIndicator != null) {
                 var direction = Vector3.ProjectOnPlane(MathUtility.TransformDirection(m_TargetDirection, m_StartRotation), surfaceNormal);
                 m_SurfaceIndicator.SetPositionAndRotation(m_TargetPosition + m_SurfaceIndicator.TransformDirection(m_SurfaceIndicatorOffset), Quaternion.LookRotation(direction, surfaceNormal));
