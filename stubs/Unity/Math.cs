@@ -152,7 +152,7 @@ namespace UnityEngine
             if (degrees < 0) {
                 degrees += 360;
             }
-            return degrees > 360 - 1e-3 ? 0 : (float)degrees;
+            return degrees > 360 - 1e-3 ? 0 : (float)Math.Max(degrees, 0);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace UnityEngine
     /// </summary>
     public class Object
     {
-        public string name { get; set; }
+        public virtual string name { get; set; }
 
         /// <summary>
         /// Destroys the object now: a component leaves its GameObject, a GameObject leaves the scene with its children.
@@ -118,7 +118,6 @@ namespace UnityEngine
         {
             var component = new T();
             component.gameObject = this;
-            component.name = name;
             m_Components.Add(component);
             if (component is Behaviour behaviour) {
                 Behaviour.s_Behaviours.Add(behaviour);
@@ -182,6 +181,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
@@ -202,7 +202,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// The components of the type on the GameObject and below it, depth first; inactive ones only when asked for.
+        /// The components of the type on the GameObject and below it, depth first. Children that are switched off are
+        /// passed over with their own children unless asked for, so that a GameObject being built inactive can be searched.
         /// </summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -213,16 +214,15 @@ namespace UnityEngine
 
         private static void CollectComponents<T>(Transform current, bool includeInactive, List<T> found)
         {
-            if (!includeInactive && !current.gameObject.activeInHierarchy) {
-                return;
-            }
             foreach (var component in current.gameObject.Components) {
                 if (component is T match) {
                     found.Add(match);
                 }
             }
             foreach (var child in current.Children) {
-                CollectComponents(child, includeInactive, found);
+                if (includeInactive || child.gameObject.activeSelf) {
+                    CollectComponents(child, includeInactive, found);
+                }
             }
         }
     }

@@ -88,7 +88,7 @@ namespace UnityEngine.XR
     public class XRInputSubsystem
     {
         /// <summary>
-        /// Makes the head's current position the origin of the reported positions.
+        /// Makes the head's current place on the floor the origin of the reported positions.
         /// </summary>
         public bool TryRecenter()
         {
@@ -131,7 +131,11 @@ namespace UnityEngine.XR
             return states;
         }
 
-        internal static void Recenter() => s_Origin = s_States[(int)XRNode.Head].m_Position;
+        internal static void Recenter()
+        {
+            var head = s_States[(int)XRNode.Head].m_Position;
+            s_Origin = new Vector3(head.x, 0, head.z);
+        }
 
         /// <summary>
         /// Nothing tracked, the origin and name back to their defaults.
