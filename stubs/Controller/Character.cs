@@ -247,9 +247,10 @@ namespace Opsive.UltimateCharacterController.Character
         }
 
         /// <summary>
-        /// Tries the automatic starts and stops, runs the abilities' updates, then rotates and moves the character.
+        /// Tries the automatic starts and stops, runs the abilities' updates, rotates and moves the character, then runs the
+        /// abilities' late updates. The motor runs after the scripts' Update so that this frame's input and tracking count.
         /// </summary>
-        private void Update()
+        private void LateUpdate()
         {
             foreach (var ability in m_Abilities) {
                 if (!ability.IsActive && ability.StartType == AbilityStartType.Automatic) {
@@ -286,10 +287,6 @@ namespace Opsive.UltimateCharacterController.Character
             ForEachActive(ability => ability.UpdatePosition());
             ForEachActive(ability => ability.ApplyPosition());
             m_Transform.position += DesiredMovement;
-        }
-
-        private void LateUpdate()
-        {
             ForEachActive(ability => ability.LateUpdate());
         }
 
