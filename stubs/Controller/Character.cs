@@ -91,7 +91,8 @@ namespace Opsive.UltimateCharacterController.Character
         public MovementType ActiveMovementType => m_MovementType;
 
         /// <summary>
-        /// The rotation that the character takes at the next rotation update.
+        /// The rotation that the character takes this frame: set before the rotation update, the delta rotation is applied
+        /// to it; set after, the character takes it once moved.
         /// </summary>
         public Quaternion DesiredRotation
         {
@@ -287,6 +288,10 @@ namespace Opsive.UltimateCharacterController.Character
             ForEachActive(ability => ability.UpdatePosition());
             ForEachActive(ability => ability.ApplyPosition());
             m_Transform.position += DesiredMovement;
+            if (m_DesiredRotationSet) {
+                m_Transform.rotation = m_DesiredRotation;
+                m_DesiredRotationSet = false;
+            }
             ForEachActive(ability => ability.LateUpdate());
         }
 
