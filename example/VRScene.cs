@@ -96,7 +96,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Example
             CameraController.Character = Character;
 
             AddBox("Floor", new Vector3(0, -0.5f, 0), Quaternion.identity, new Vector3(10, 1, 10));
-            AddBox("Slope", new Vector3(-3, 0.5f, 0), Quaternion.Euler(0, 0, 60), new Vector3(2, 0.2f, 4));
+            AddBox("Slope", new Vector3(-3, 0.5f, 0), Quaternion.Euler(0, 0, -60), new Vector3(2, 0.2f, 4));
             AddBox("Wall", new Vector3(3, 1, 0), Quaternion.identity, new Vector3(0.2f, 2, 2));
             var pickup = AddBox("Pickup", new Vector3(0.3f, 1, 0.5f), Quaternion.identity, new Vector3(0.2f, 0.2f, 0.2f));
             pickup.isTrigger = true;
