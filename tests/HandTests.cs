@@ -44,12 +44,11 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void TheHandVelocityIsAveragedOverTheHistory()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", "pose right 0.2 1.2 0.3", "velocity right 0 0 1", "step 10");
             var handHandler = session.Scene.HandHandler;
 
-            Play.Commands(session, "velocity right 0 0 1", "step 50");
             Play.Near(new Vector3(0, 0, 1), handHandler.GetVelocity(handHandler.RightHandSlot));
-            Play.Commands(session, "velocity right 0 0 3", "step 25");
+            Play.Commands(session, "velocity right 0 0 3", "step 10");
             Play.Near(new Vector3(0, 0, 2), handHandler.GetVelocity(handHandler.RightHandSlot));
         }
 

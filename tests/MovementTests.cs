@@ -106,8 +106,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void GrabAndMoveKeepsTheHandOnTheGrabbedPointAndPushesOnRelease()
         {
-            var session = Play.Session("two", s_Tracked);
-            Play.Commands(session, "velocity right 0 0 1", "step 50", "enter right Wall", "press Right Hand Trigger", "step 1",
+            var session = Play.Session("two", "velocity right 0 0 1");
+            Play.Commands(session, s_Tracked);
+            Play.Commands(session, "enter right Wall", "press Right Hand Trigger", "step 1",
                           "pose right 0.2 1.2 0.5", "step 2");
             Play.Near(new Vector3(0, 0, -0.2f), Position(session));
 

@@ -207,7 +207,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character
             }
             Vector3 velocity = Vector3.zero;
             for (int i = 0; i < m_VelocityCount[slotID]; ++i) {
-                velocity += m_Velocities[slotID][(m_VelocityIndex[slotID] + i) % m_Velocities[slotID].Length];
+                velocity += m_Velocities[slotID][(m_VelocityIndex[slotID] - m_VelocityCount[slotID] + i + m_Velocities[slotID].Length) % m_Velocities[slotID].Length];
             }
             return m_Transform.TransformDirection(velocity / m_VelocityCount[slotID]);
         }
