@@ -131,7 +131,6 @@ namespace UnityEngine
                 foreach (var component in gameObject.Components) {
                     if (component is Collider collider && !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) &&
                         collider.Cast(ray, radius, out var hit) && hit.distance <= maxDistance && (!found || hit.distance < nearest.distance)) {
-                        hit.collider = collider;
                         nearest = hit;
                         found = true;
                     }
@@ -210,7 +209,6 @@ namespace UnityEngine
         }
 
         public void SetInt(string name, int value) => m_Integers[name] = value;
-        public int GetInt(string name) => m_Integers.TryGetValue(name, out var value) ? value : 0;
     }
 
     /// <summary>
