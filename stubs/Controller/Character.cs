@@ -1,18 +1,13 @@
 // Replacement of the character controller the add-on plugs into: the character's motor, its input handler, abilities and
 // movement types. The controller is its maker's own product and cannot be had here; this is written from the add-on's calls alone.
-using Type = System.Type;
-using Array = System.Array;
-using Math = System.Math;
-using Attribute = System.Attribute;
-using AttributeUsage = System.AttributeUsageAttribute;
-using AttributeTargets = System.AttributeTargets;
+using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Opsive.Shared.Events;
 using Opsive.Shared.Input;
 using Opsive.UltimateCharacterController.Character.Abilities;
 using Opsive.UltimateCharacterController.Character.MovementTypes;
 using UnityEngine;
+using EventHandler = Opsive.Shared.Events.EventHandler;
 
 namespace Opsive.UltimateCharacterController.Character
 {
@@ -154,7 +149,7 @@ namespace Opsive.UltimateCharacterController.Character
         /// </summary>
         public void SetMovementType(Type movementType)
         {
-            m_MovementType = (MovementType)System.Activator.CreateInstance(movementType);
+            m_MovementType = (MovementType)Activator.CreateInstance(movementType);
             m_MovementType.Bind(this);
         }
 
@@ -295,7 +290,7 @@ namespace Opsive.UltimateCharacterController.Character
             ForEachActive(ability => ability.LateUpdate());
         }
 
-        private void ForEachActive(System.Action<Ability> action)
+        private void ForEachActive(Action<Ability> action)
         {
             foreach (var ability in m_Abilities) {
                 if (ability.IsActive) {
