@@ -13,12 +13,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
     /// </summary>
     public class HandTests
     {
-        private static readonly string[] s_Tracked = { "pose head 0 1.7 0", "pose right 0.2 1.2 0.3", "pose left -0.2 1.2 0.3", "step 1" };
-
         [Fact]
         public void EachHandFollowsItsControllerPlusTheOffsets()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var handHandler = session.Scene.HandHandler;
             handHandler.PositionOffset = new Vector3(0, 0, 0.1f);
             handHandler.RotationOffset = new Vector3(0, 10, 0);
@@ -32,7 +30,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void AnUntrackedHandIsHiddenUntilTrackedAgain()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var leftHand = session.Scene.HandHandler.LeftHand.gameObject;
 
             Play.Commands(session, "untrack left", "step 1");
@@ -55,7 +53,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void AnEquippedItemsPivotSpringsOffsetItsHand()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1");
 
             var rightHand = session.Scene.HandHandler.RightHand;
@@ -66,7 +64,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void ADisconnectedControllerStopsTheHandsFollowing()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var rightHand = session.Scene.HandHandler.RightHand;
 
             Play.Commands(session, "connected false", "pose right 0.5 1.2 0.3", "step 1");
@@ -79,7 +77,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void APickupInTheHandsTriggerIsHeldUntilItLeaves()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var hold = session.Scene.Locomotion.GetAbility<Hold>();
 
             Play.Commands(session, "enter right Pickup", "exit right Pickup", "press Right Hand Trigger", "step 1");
@@ -91,7 +89,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void AColliderInTheHandsTriggerIsGrabbedWithThatHand()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var grabAndMove = session.Scene.Locomotion.GetAbility<GrabAndMove>();
 
             Play.Commands(session, "enter left Wall", "exit left Wall", "press Left Hand Trigger", "step 1");
@@ -115,7 +113,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void TheThrowVelocityMultipliesTheForwardHandVelocitiesAndAveragesThem()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1",
                           "velocity right 0 0 1", "step 2", "velocity right 1 0 0", "step 2");
 

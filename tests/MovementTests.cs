@@ -11,8 +11,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
     /// </summary>
     public class MovementTests
     {
-        private static readonly string[] s_Tracked = { "pose head 0 1.7 0", "pose right 0.2 1.2 0.3", "pose left -0.2 1.2 0.3", "step 1" };
-
         private static Vector3 Position(Example.Session session) => session.Scene.Character.transform.position;
         private static float Yaw(Example.Session session) => session.Scene.Character.transform.eulerAngles.y;
 
@@ -30,7 +28,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void FreeMovementTurnsTheCharacterToTheCamerasRotation()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "on FreeMovement", "pose head 0 1.7 0 0 90 0", "step 2");
 
             Play.Near(90, Yaw(session));
@@ -40,7 +38,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void RotateWithHeadFollowsTheHeadsYawAndHolds()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "on RotateWithHead", "pose head 0 1.7 0 10 45 0", "step 2");
             Play.Near(45, Yaw(session));
             Play.Near(0, session.Scene.Character.transform.eulerAngles.x);
@@ -52,7 +50,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void MoveInPlaceMovesForwardWhileTheHeadBobs()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "on MoveInPlace", "step 1");
             Bob(session, "head", 0.02f, 10);
 
@@ -65,7 +63,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void MoveInPlaceCountsTheChosenHands()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var moveInPlace = session.Scene.Locomotion.GetAbility<MoveInPlace>();
             moveInPlace.MoveWithHead = false;
             moveInPlace.HandMovement = MoveInPlace.HandMovementOptions.RightHand;
@@ -80,7 +78,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void MoveInPlaceWithNoNodeLogsItsErrorAndStops()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var moveInPlace = session.Scene.Locomotion.GetAbility<MoveInPlace>();
             moveInPlace.MoveWithHead = false;
 
@@ -92,7 +90,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void ArmSwingMovesForwardWhileBothControllersSwing()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             Play.Commands(session, "on ArmSwing", "step 1", "pose right 0.2 1.3 0.4", "pose left -0.2 1.1 0.2", "step 1");
             Play.Near(new Vector3(0, 0, 2 / 60f), Position(session));
 
@@ -107,7 +105,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         public void GrabAndMoveKeepsTheHandOnTheGrabbedPointAndPushesOnRelease()
         {
             var session = Play.Session("two", "velocity right 0 0 1");
-            Play.Commands(session, s_Tracked);
+            Play.Commands(session, Play.Tracked);
             Play.Commands(session, "enter right Wall", "press Right Hand Trigger", "step 1",
                           "pose right 0.2 1.2 0.5", "step 2");
             Play.Near(new Vector3(0, 0, -0.2f), Position(session));
@@ -121,7 +119,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void GrabAndMoveIgnoresTriggersWrongLayersAndTheButtonAlone()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var grabAndMove = session.Scene.Locomotion.GetAbility<GrabAndMove>();
             Play.Commands(session, "press Right Hand Trigger", "step 1", "release Right Hand Trigger", "step 1");
             Assert.False(grabAndMove.IsActive);
@@ -137,7 +135,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void DirectionalRotateTurnsAfterTheFadeAndStopsWhenItCompletes()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var rotate = session.Scene.Locomotion.GetAbility<DirectionalRotate>();
             Play.Commands(session, "axis Right Horizontal Movement 1", "step 2", "axis Right Horizontal Movement 0");
             Assert.Contains("OnStartUIFade(0.5)", session.Scene.Events);
@@ -155,7 +153,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Fact]
         public void DirectionalRotateWithoutTheFadeTurnsAtOnceByItsThresholdAndAxes()
         {
-            var session = Play.Session("two", s_Tracked);
+            var session = Play.Session("two", Play.Tracked);
             var rotate = session.Scene.Locomotion.GetAbility<DirectionalRotate>();
             rotate.WaitForFade = false;
 

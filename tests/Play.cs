@@ -12,6 +12,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
     /// </summary>
     public static class Play
     {
+        /// <summary>The head and both controllers tracked at rest, then a frame.</summary>
+        public static readonly string[] Tracked = { "pose head 0 1.7 0", "pose right 0.2 1.2 0.3", "pose left -0.2 1.2 0.3", "step 1" };
+
         /// <summary>
         /// A new scene with the hands given, then the commands, each of which must be readable.
         /// </summary>
