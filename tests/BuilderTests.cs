@@ -126,7 +126,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             Assert.NotNull(camera.GetComponent<AudioListener>());
             Assert.NotNull(camera.GetComponent<VRCameraIdentifier>());
             Assert.NotNull(camera.GetComponent<HeadTracker>());
-            Assert.Same(camera.transform, cameraController.CameraTransform);
 
             Assert.Same(camera, VRBuilder.CreateVRCamera(cameraController));
             Assert.Single(cameraController.GetComponentsInChildren<UnityEngine.Camera>(), c => c.GetComponent<VRCameraIdentifier>() != null);

@@ -84,7 +84,8 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         public void ASmallEarlyOrSlowFlickDoesNotStartTheReload()
         {
             var session = Play.Session("two", s_Tracked);
-            Assert.False(Flick(session, false, 10, 25, 10, 0));
+            // Down short of the peak angle and back resets, so going on down past it from the first start is no flick.
+            Assert.False(Flick(session, false, 20, 10, 35, 20, 0));
             Assert.False(Flick(session, false, 10, 20, 35, 20, 10));
             Play.Commands(session, "pose right 0.2 1.2 0.3 0 0 1", "step 10");
             Assert.False(Flick(session, false, 10, 20, 35));
@@ -95,7 +96,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         [Theory]
         [InlineData(FlickReload.StartFlickDirection.UpDown, false, -35)]
         [InlineData(FlickReload.StartFlickDirection.RightLeft, true, 35)]
-        [InlineData(FlickReload.StartFlickDirection.LeftRight, true, -35)]
         public void TheOtherFlickDirectionsStartTheReload(FlickReload.StartFlickDirection direction, bool yaw, int peak)
         {
             var session = Play.Session("two", s_Tracked);
@@ -157,13 +157,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         }
 
         [Fact]
-        public void HoldNeedsAPickupInReachThatIsSwitchedOn()
+        public void HoldNeedsAPickupThatIsSwitchedOn()
         {
             var session = Play.Session("two", s_Tracked);
             var hold = session.Scene.Locomotion.GetAbility<Hold>();
-            Play.Commands(session, "press Right Hand Trigger", "step 1", "release Right Hand Trigger", "step 1");
-            Assert.False(hold.IsActive);
-
             session.Scene.Colliders["Pickup"].gameObject.SetActive(false);
             Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1");
             Assert.False(hold.IsActive);

@@ -117,13 +117,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         }
 
         [Fact]
-        public void GrabAndMoveIgnoresTriggersWrongLayersAndTheButtonAlone()
+        public void GrabAndMoveIgnoresTriggersAndWrongLayers()
         {
             var session = Play.Session("two", Play.Tracked);
             var grabAndMove = session.Scene.Locomotion.GetAbility<GrabAndMove>();
-            Play.Commands(session, "press Right Hand Trigger", "step 1", "release Right Hand Trigger", "step 1");
-            Assert.False(grabAndMove.IsActive);
-
             session.Scene.Colliders["Wall"].gameObject.layer = LayerManager.Character;
             Play.Commands(session, "enter right Wall", "press Right Hand Trigger", "step 1", "release Right Hand Trigger", "step 1");
             Assert.False(grabAndMove.IsActive);

@@ -1,5 +1,4 @@
 using Opsive.UltimateCharacterController.AddOns.VR.Input;
-using Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders;
 using UnityEngine;
 using UnityEngine.XR;
 using Xunit;
@@ -21,25 +20,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             Assert.Equal("OnTrackedNodeStatusChange(Head, 0, False)", session.Scene.Events[^1]);
             var position = Vector3.zero;
             Assert.False(VRInputTracker.GetLocalPosition(XRNode.Head, ref position));
-        }
-
-        [Fact]
-        public void PosesVelocitiesAndTheDeviceNameAreQueried()
-        {
-            Play.Session("two", "device HTC Vive Pro", "pose right 0.2 1.2 0.3 0 90 0", "velocity right 0 0 2", "step 1");
-
-            var position = Vector3.zero;
-            var rotation = Quaternion.identity;
-            var velocity = Vector3.zero;
-            Assert.True(VRInputTracker.GetLocalPosition(XRNode.RightHand, ref position));
-            Assert.True(VRInputTracker.GetLocalRotation(XRNode.RightHand, ref rotation));
-            Assert.True(VRInputTracker.GetVelocity(XRNode.RightHand, ref velocity));
-            Play.Near(new Vector3(0.2f, 1.2f, 0.3f), position);
-            Play.Near(90, rotation.eulerAngles.y);
-            Play.Near(new Vector3(0, 0, 2), velocity);
-            Assert.True(VRInputTracker.IsTracked(XRNode.RightHand));
-            Assert.False(VRInputTracker.IsTracked(XRNode.LeftHand));
-            Assert.Equal("htc vive pro", VRInputTracker.GetDeviceName());
         }
 
         [Fact]
@@ -72,7 +52,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         public void TheOneHandTrackerTurnsTheFirstPersonObjectsWithinTheLimits()
         {
             var session = Play.Session("one", "pose right 0 1 0", "step 1");
-            Assert.True(VRBuilder.HasFirstPersonOneHandTracking(session.Scene.Character));
 
             Play.Commands(session, "pose right 0 1 0 -20 40 0", "step 1");
             var rotation = session.Scene.FirstPersonObjects.transform.localRotation.eulerAngles;

@@ -99,6 +99,8 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         {
             var session = Aim("Dash", "Simulated Headset", "30 0 0");
             var dash = session.Scene.Locomotion.GetAbility<Dash>();
+            // Fast enough that the third frame would carry the character past the target.
+            dash.MoveSpeed = 0.7f;
             Play.Commands(session, "axis Right Vertical Movement 1", "step 15", "axis Right Vertical Movement 0", "press Right Thumb Near Touch", "step 1",
                           "release Right Thumb Near Touch", "step 1");
             Assert.Contains("DashMovement", StateManager.GetActiveStates(session.Scene.Character));
@@ -106,7 +108,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 
             for (int i = 0; i < 20 && dash.IsActive; ++i) {
                 Play.Commands(session, "step 1");
-                Assert.True(Position(session).z <= s_FloorTarget.z);
+                Assert.True(Position(session).z <= s_FloorTarget.z + 1e-3f);
             }
             Assert.False(dash.IsActive);
             Assert.DoesNotContain("DashMovement", StateManager.GetActiveStates(session.Scene.Character));

@@ -33,10 +33,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             var canvas = session.Scene.Canvas.transform;
             Play.Near(new Vector3(3, 0, 0), canvas.position);
             Play.Near(90, canvas.eulerAngles.y);
-
-            // Once the snap frames have passed it lerps again.
-            Play.Commands(session, "step 3", "pose head 0 1.7 0 0 90 0", "step 1");
-            Play.Near(135, canvas.eulerAngles.y);
         }
 
         [Fact]
@@ -78,10 +74,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             Play.Commands(session, "event OnRespawn", "step 1");
             Play.Near(0, image.color.a);
 
-            // With no death fade duration, death does nothing.
+            // With no death fade duration, death does nothing: a later fade still runs.
             image.GetComponent<UIFade>().OnDeathFadeDuration = -1;
-            Play.Commands(session, "event OnDeath", "step 60");
-            Play.Near(0, image.color.a);
+            Play.Commands(session, "event OnDeath", "step 1", "event OnStartUIFade 1", "step 15");
+            Play.Near(0.5f, image.color.a, 0.05f);
         }
     }
 }

@@ -480,16 +480,14 @@ namespace Opsive.UltimateCharacterController.Character.Abilities
     [AttributeUsage(AttributeTargets.Class)]
     public class DefaultItemStateIndex : Attribute
     {
-        public DefaultItemStateIndex(int value) { Value = value; }
-        public int Value { get; }
+        public DefaultItemStateIndex(int value) { }
     }
 
     /// <summary>A motor setting that the ability overrides while it is active.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public abstract class AbilityBoolOverrideAttribute : Attribute
     {
-        protected AbilityBoolOverrideAttribute(AbilityBoolOverride value) { Value = value; }
-        public AbilityBoolOverride Value { get; }
+        protected AbilityBoolOverrideAttribute(AbilityBoolOverride value) { }
     }
 
     public class DefaultUseGravity : AbilityBoolOverrideAttribute { public DefaultUseGravity(AbilityBoolOverride value) : base(value) { } }
@@ -512,8 +510,8 @@ namespace Opsive.UltimateCharacterController.Character.Abilities
 
         private bool m_Enabled = true;
 
-        public AbilityStartType StartType { get; set; }
-        public AbilityStopType StopType { get; set; }
+        public AbilityStartType StartType { get; }
+        public AbilityStopType StopType { get; }
         public bool IsActive { get; private set; }
         /// <summary>The index of the input name that started the ability, -1 when it was not started by input.</summary>
         public int InputIndex { get; private set; } = -1;

@@ -50,8 +50,6 @@ namespace Opsive.Shared.Events
         }
 
         public static void RegisterEvent(string eventName, Action handler) => Register(s_Global, eventName, handler);
-        public static void RegisterEvent<T1>(string eventName, Action<T1> handler) => Register(s_Global, eventName, handler);
-        public static void RegisterEvent<T1, T2>(string eventName, Action<T1, T2> handler) => Register(s_Global, eventName, handler);
         public static void RegisterEvent<T1, T2, T3>(string eventName, Action<T1, T2, T3> handler) => Register(s_Global, eventName, handler);
         public static void RegisterEvent(object obj, string eventName, Action handler) => Register(obj, eventName, handler);
         public static void RegisterEvent<T1>(object obj, string eventName, Action<T1> handler) => Register(obj, eventName, handler);
@@ -59,8 +57,6 @@ namespace Opsive.Shared.Events
         public static void RegisterEvent<T1, T2, T3>(object obj, string eventName, Action<T1, T2, T3> handler) => Register(obj, eventName, handler);
 
         public static void UnregisterEvent(string eventName, Action handler) => Unregister(s_Global, eventName, handler);
-        public static void UnregisterEvent<T1>(string eventName, Action<T1> handler) => Unregister(s_Global, eventName, handler);
-        public static void UnregisterEvent<T1, T2>(string eventName, Action<T1, T2> handler) => Unregister(s_Global, eventName, handler);
         public static void UnregisterEvent<T1, T2, T3>(string eventName, Action<T1, T2, T3> handler) => Unregister(s_Global, eventName, handler);
         public static void UnregisterEvent(object obj, string eventName, Action handler) => Unregister(obj, eventName, handler);
         public static void UnregisterEvent<T1>(object obj, string eventName, Action<T1> handler) => Unregister(obj, eventName, handler);
@@ -68,8 +64,6 @@ namespace Opsive.Shared.Events
         public static void UnregisterEvent<T1, T2, T3>(object obj, string eventName, Action<T1, T2, T3> handler) => Unregister(obj, eventName, handler);
 
         public static void ExecuteEvent(string eventName) => ExecuteEvent(s_Global, eventName);
-        public static void ExecuteEvent<T1>(string eventName, T1 arg1) => ExecuteEvent(s_Global, eventName, arg1);
-        public static void ExecuteEvent<T1, T2>(string eventName, T1 arg1, T2 arg2) => ExecuteEvent(s_Global, eventName, arg1, arg2);
         public static void ExecuteEvent<T1, T2, T3>(string eventName, T1 arg1, T2 arg2, T3 arg3) => ExecuteEvent(s_Global, eventName, arg1, arg2, arg3);
         public static void ExecuteEvent(object obj, string eventName) => Handlers<Action>(obj, eventName).ForEach(handler => handler());
         public static void ExecuteEvent<T1>(object obj, string eventName, T1 arg1) => Handlers<Action<T1>>(obj, eventName).ForEach(handler => handler(arg1));
@@ -148,7 +142,6 @@ namespace Opsive.Shared.Input
         /// </summary>
         public bool ControllerConnected
         {
-            get { return m_Connected; }
             set {
                 if (m_Connected == value) {
                     return;
@@ -237,8 +230,7 @@ namespace Opsive.Shared.Utility
     [AttributeUsage(AttributeTargets.Class)]
     public class GroupAttribute : Attribute
     {
-        public GroupAttribute(string name) { Name = name; }
-        public string Name { get; }
+        public GroupAttribute(string name) { }
     }
 
     /// <summary>Allows more than one object of the type to be added to the same list.</summary>

@@ -51,7 +51,6 @@ namespace UnityEngine
     /// </summary>
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = new Vector3(1, 1, 1);
 
         internal override bool Cast(Ray ray, float radius, out RaycastHit hit)
@@ -59,7 +58,7 @@ namespace UnityEngine
             hit = default;
             // Work in the box's space, the box grown by the cast's radius.
             var inverse = Quaternion.Inverse(transform.rotation);
-            var origin = inverse * (ray.origin - transform.TransformPoint(center));
+            var origin = inverse * (ray.origin - transform.position);
             var direction = inverse * ray.direction;
             float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z };
             float[] half = { size.x / 2 + radius, size.y / 2 + radius, size.z / 2 + radius };
@@ -147,7 +146,7 @@ namespace UnityEngine
     {
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
+        public Quaternion rotation => transform.rotation;
     }
 
     /// <summary>How a camera renders.</summary>

@@ -10,8 +10,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class TooltipAttribute : Attribute
     {
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
-        public readonly string tooltip;
+        public TooltipAttribute(string tooltip) { }
     }
 
     /// <summary>Marks a private field as saved with the scene.</summary>
@@ -22,9 +21,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class RangeAttribute : Attribute
     {
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-        public readonly float min;
-        public readonly float max;
+        public RangeAttribute(float min, float max) { }
     }
 
     /// <summary>
@@ -138,7 +135,7 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
 
         /// <summary>
         /// Calls the named method with the value on each MonoBehaviour of an active GameObject.
@@ -319,7 +316,7 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Transform parent { get { return m_Parent; } set { SetParent(value); } }
+        public Transform parent => m_Parent;
         internal Transform[] Children => m_Children.ToArray();
 
         public Vector3 position
@@ -350,9 +347,9 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Moves the transform under a new parent (null: the scene's root), keeping its world pose unless told otherwise.
+        /// Moves the transform under a new parent (null: the scene's root), keeping its world pose.
         /// </summary>
-        public void SetParent(Transform newParent, bool worldPositionStays = true)
+        public void SetParent(Transform newParent)
         {
             var wasActive = gameObject.activeInHierarchy;
             var worldPosition = position;
@@ -360,9 +357,7 @@ namespace UnityEngine
             m_Parent?.m_Children.Remove(this);
             m_Parent = newParent;
             m_Parent?.m_Children.Add(this);
-            if (worldPositionStays) {
-                SetPositionAndRotation(worldPosition, worldRotation);
-            }
+            SetPositionAndRotation(worldPosition, worldRotation);
             if (wasActive != gameObject.activeInHierarchy) {
                 gameObject.HierarchyActiveChanged(!wasActive);
             }
@@ -384,7 +379,6 @@ namespace UnityEngine
     /// </summary>
     public static class Debug
     {
-        public static void Log(object message, Object context = null) => Console.WriteLine(message);
         public static void LogWarning(object message, Object context = null) => Console.WriteLine(message);
         public static void LogError(object message, Object context = null) => Console.WriteLine(message);
     }
@@ -397,7 +391,7 @@ namespace UnityEngine
     public static class FrameLoop
     {
         /// <summary>The length of a frame in seconds.</summary>
-        public static float FrameDuration { get; set; } = 1 / 60f;
+        public static float FrameDuration { get; } = 1 / 60f;
 
         /// <summary>
         /// Runs the given number of frames.
