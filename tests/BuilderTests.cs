@@ -4,6 +4,8 @@ using Opsive.UltimateCharacterController.AddOns.VR.Character.MovementTypes;
 using Opsive.UltimateCharacterController.AddOns.VR.Input;
 using Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders;
 using Opsive.UltimateCharacterController.Character;
+using Opsive.UltimateCharacterController.Character.Abilities;
+using Opsive.UltimateCharacterController.Character.Abilities.Items;
 using Opsive.UltimateCharacterController.FirstPersonController.Character;
 using Opsive.UltimateCharacterController.FirstPersonController.Character.Identifiers;
 using Opsive.UltimateCharacterController.Inventory;
@@ -42,11 +44,14 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         {
             var character = Character();
             character.AddComponent<ItemSetManager>();
+            var abilities = new Ability[] { new Drop() };
+            character.GetComponent<UltimateCharacterLocomotion>().Abilities = abilities;
             var hands = Hands(2);
             var controller = new RuntimeAnimatorController();
             VRBuilder.AddFirstPersonTwoHandTracking(character, hands, new[] { controller, controller }, hands);
 
             Assert.True(VRBuilder.HasFirstPersonTwoHandTracking(character));
+            Assert.Same(abilities, character.GetComponent<UltimateCharacterLocomotion>().Abilities);
             Assert.Null(character.GetComponent<ItemSetManager>());
             var collider = hands[1].GetComponent<SphereCollider>();
             Assert.True(collider.isTrigger);

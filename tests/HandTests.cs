@@ -114,11 +114,13 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         public void TheThrowVelocityMultipliesTheForwardHandVelocitiesAndAveragesThem()
         {
             var session = Play.Session("two", Play.Tracked);
-            Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1",
-                          "velocity right 0 0 1", "step 2", "velocity right 1 0 0", "step 2");
+            Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1");
+            // Equipped this frame: no velocity is recorded yet.
+            var throwable = session.Scene.Item.GetComponent<VRThrowableItem>();
+            Assert.Equal(Vector3.zero, throwable.GetVelocity());
+            Play.Commands(session, "velocity right 0 0 1", "step 2", "velocity right 1 0 0", "step 2");
 
             // Two forward velocities of 1 times 15 and two sideways of 1, averaged, times 3.
-            var throwable = session.Scene.Item.GetComponent<VRThrowableItem>();
             Play.Near(new Vector3(1.5f, 0, 22.5f), throwable.GetVelocity());
         }
     }

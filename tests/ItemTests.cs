@@ -104,14 +104,17 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             Assert.True(Flick(session, yaw, peak / 2, peak, peak / 2, 0));
         }
 
-        [Fact]
-        public void AFlickReloadWithNoHandForItsSlotLogsItsErrorAndIsDisabled()
+        [Theory]
+        [InlineData("two", 5)]
+        [InlineData("none", 0)]
+        public void AFlickReloadWithNoHandForItsSlotLogsItsErrorAndIsDisabled(string hands, int slotID)
         {
-            var session = Play.Session("two");
-            var reload = new FlickReload { SlotID = 5 };
+            var session = Play.Session(hands);
+            var reload = new FlickReload { SlotID = slotID };
             var output = Play.Output(() => session.Scene.Locomotion.Abilities = new Ability[] { reload });
-            Assert.Contains("Error: There is no hand associated with slot 5", output);
+            Assert.Contains("Error: There is no hand associated with slot " + slotID, output);
             Assert.False(reload.Enabled);
+            Play.Commands(session, "step 1");
         }
 
         [Fact]
@@ -141,6 +144,21 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 
             Assert.Equal(used, session.Scene.Locomotion.GetAbilities<Use>()[0].IsActive);
             Assert.False(session.Scene.Locomotion.GetAbilities<Drop>()[0].IsActive);
+            Assert.Same(session.Scene.Item, session.Scene.Inventory.GetActiveCharacterItem(0));
+        }
+
+        [Theory]
+        [InlineData(Hold.StopAction.Drop)]
+        [InlineData(Hold.StopAction.Use)]
+        public void HoldWithNoDropOrUseForItsSlotStopsAndKeepsTheItem(Hold.StopAction stopAction)
+        {
+            var session = Play.Session("two");
+            var hold = new Hold { SlotID = 0, InputNames = new[] { "Right Hand Trigger" }, OnStopAction = stopAction };
+            session.Scene.Locomotion.Abilities = new Ability[] { hold };
+            Play.Commands(session, s_Tracked);
+            Play.Commands(session, "enter right Pickup", "press Right Hand Trigger", "step 1", "release Right Hand Trigger", "step 1");
+
+            Assert.False(hold.IsActive);
             Assert.Same(session.Scene.Item, session.Scene.Inventory.GetActiveCharacterItem(0));
         }
 

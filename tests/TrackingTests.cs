@@ -23,6 +23,26 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
         }
 
         [Fact]
+        public void NodesAreFoundByTheirTypeWhenAControllerIsSwitchedOff()
+        {
+            var session = Play.Session("two");
+            SimulatedHeadset.SwitchOff(XRNode.LeftHand);
+            Play.Commands(session, "pose head 0 1.7 0", "pose right 0.2 1.2 0.3 0 90 0", "velocity right 0 0 1", "step 1");
+
+            Assert.True(VRInputTracker.IsTracked(XRNode.RightHand));
+            Assert.False(VRInputTracker.IsTracked(XRNode.LeftHand));
+            var position = Vector3.zero;
+            var rotation = Quaternion.identity;
+            var velocity = Vector3.zero;
+            Assert.True(VRInputTracker.GetLocalPosition(XRNode.RightHand, ref position));
+            Assert.True(VRInputTracker.GetLocalRotation(XRNode.RightHand, ref rotation));
+            Assert.True(VRInputTracker.GetVelocity(XRNode.RightHand, ref velocity));
+            Play.Near(new Vector3(0.2f, 1.2f, 0.3f), position);
+            Play.Near(90, rotation.eulerAngles.y);
+            Play.Near(new Vector3(0, 0, 1), velocity);
+        }
+
+        [Fact]
         public void RecenteringMovesTheTrackingOriginAndExecutesOnRecenterTracking()
         {
             var session = Play.Session("two", "pose head 0.4 1.7 0.2", "step 1", "event OnTryRecenterTracking", "step 1");

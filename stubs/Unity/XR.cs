@@ -1,6 +1,7 @@
 // Stand-in for Unity (headset and controllers): the XR node states, devices and input subsystem that the add-on reads,
 // fed by a simulated headset whose poses, tracked flags and name the example and the tests set.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.XR;
 
 namespace UnityEngine
@@ -51,7 +52,7 @@ namespace UnityEngine.XR
     public static class InputTracking
     {
         /// <summary>
-        /// Fills the list with one state a node, in XRNode order.
+        /// Fills the list with one state for each node whose device is switched on, in XRNode order.
         /// </summary>
         public static void GetNodeStates(List<XRNodeState> nodeStates)
         {
@@ -104,6 +105,7 @@ namespace UnityEngine.XR
     {
         private static readonly XRNodeState[] s_States = NewStates();
         private static Vector3 s_Origin;
+        private static readonly HashSet<XRNode> s_SwitchedOff = new HashSet<XRNode>();
 
         /// <summary>The headset's name, empty when no headset is connected.</summary>
         public static string DeviceName { get; set; } = "Simulated Headset";
@@ -122,13 +124,18 @@ namespace UnityEngine.XR
         public static void SetVelocity(XRNode node, Vector3 velocity) => s_States[(int)node].m_Velocity = velocity;
         public static void Untrack(XRNode node) => s_States[(int)node].tracked = false;
 
-        internal static XRNodeState[] GetStates()
+        /// <summary>
+        /// The node's device is switched off: the node is left out of the node states.
+        /// </summary>
+        public static void SwitchOff(XRNode node) => s_SwitchedOff.Add(node);
+
+        internal static IEnumerable<XRNodeState> GetStates()
         {
             var states = (XRNodeState[])s_States.Clone();
             for (int i = 0; i < states.Length; ++i) {
                 states[i].m_Position -= s_Origin;
             }
-            return states;
+            return states.Where(state => !s_SwitchedOff.Contains(state.nodeType));
         }
 
         internal static void Recenter()
@@ -138,11 +145,12 @@ namespace UnityEngine.XR
         }
 
         /// <summary>
-        /// Nothing tracked, the origin and name back to their defaults.
+        /// Nothing tracked, every device switched on, the origin and name back to their defaults.
         /// </summary>
         public static void Reset()
         {
             NewStates().CopyTo(s_States, 0);
+            s_SwitchedOff.Clear();
             s_Origin = Vector3.zero;
             DeviceName = "Simulated Headset";
         }

@@ -123,7 +123,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character
             var rotation = Quaternion.identity;
             if (!VRInputTracker.GetLocalPosition(node, ref position) || !VRInputTracker.GetLocalRotation(node, ref rotation)) {
                 if (handGameObject.activeSelf) {
-                    m_VelocityCount[slotIndex] = 0;
+                    m_VelocityCount[slotIndex] = m_VelocityIndex[slotIndex] = 0;
                     handGameObject.SetActive(false);
                 }
                 return;

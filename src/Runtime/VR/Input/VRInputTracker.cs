@@ -60,14 +60,30 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Input
         }
 
         /// <summary>
+        /// Returns the index of the specified node within the node states.
+        /// </summary>
+        /// <param name="node">The node being queried.</param>
+        /// <returns>The index of the node, or -1 if the node isn't in the node states.</returns>
+        private static int GetNodeIndex(XRNode node)
+        {
+            for (int i = 0; i < s_NodeStates.Count; ++i) {
+                if (s_NodeStates[i].nodeType == node) {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
+        /// <summary>
         /// Is the specified node active?
         /// </summary>
         /// <param name="node">The node being queried.</param>
         /// <returns>True if the node is found.</returns>
         public static bool IsTracked(XRNode node)
         {
-            if ((int)node < s_NodeStates.Count) {
-                return s_NodeStates[(int)node].tracked;
+            var index = GetNodeIndex(node);
+            if (index != -1) {
+                return s_NodeStates[index].tracked;
             }
             return false;
         }
@@ -80,8 +96,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Input
         /// <returns>True if the position was returned.</returns>
         public static bool GetLocalPosition(XRNode node, ref Vector3 position)
         {
-            if ((int)node < s_NodeStates.Count) {
-                if (s_NodeStates[(int)node].TryGetPosition(out position)) {
+            var index = GetNodeIndex(node);
+            if (index != -1) {
+                if (s_NodeStates[index].TryGetPosition(out position)) {
                     return true;
                 }
             }
@@ -96,8 +113,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Input
         /// <returns>True if the rotation was returned.</returns>
         public static bool GetLocalRotation(XRNode node, ref Quaternion rotation)
         {
-            if ((int)node < s_NodeStates.Count) {
-                if (s_NodeStates[(int)node].TryGetRotation(out rotation)) {
+            var index = GetNodeIndex(node);
+            if (index != -1) {
+                if (s_NodeStates[index].TryGetRotation(out rotation)) {
                     return true;
                 }
             }
@@ -112,8 +130,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Input
         /// <returns>True if the velocity was returned.</returns>
         public static bool GetVelocity(XRNode node, ref Vector3 velocity)
         {
-            if ((int)node < s_NodeStates.Count) {
-                if (s_NodeStates[(int)node].TryGetVelocity(out velocity)) {
+            var index = GetNodeIndex(node);
+            if (index != -1) {
+                if (s_NodeStates[index].TryGetVelocity(out velocity)) {
                     return true;
                 }
             }

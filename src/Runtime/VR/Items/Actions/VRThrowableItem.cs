@@ -89,6 +89,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Items.Actions
         /// <returns>The velocity of the item.</returns>
         public Vector3 GetVelocity()
         {
+            if (m_VelocityCount == 0) {
+                return Vector3.zero;
+            }
             var velocity = Vector3.zero;
             for (int i = 0; i < m_VelocityCount; ++i) {
                 var deltaVelocity = m_Velocities[(m_VelocityIndex - m_VelocityCount + i + m_Velocities.Length) % m_Velocities.Length];

@@ -82,9 +82,6 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders
                 }
                 AddHand(firstPersonObjects, hands[i], animatorControllers[i], itemSlotParents[i], i);
             }
-
-            var locomotion = character.GetComponent<UltimateCharacterLocomotion>();
-            locomotion.Abilities = null;
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
                 // Stop the ability once the destination location has been reached.
                 var localTargetPosition = m_Transform.InverseTransformPoint(m_TargetPosition);
                 if (localTargetPosition.sqrMagnitude < m_ArrivedDistance) {
-                    if (deltaRotation.eulerAngles.sqrMagnitude < m_ArrivedRotationDelta) {
+                    if (Quaternion.Angle(m_TargetRotation, m_Transform.rotation) < m_ArrivedRotationDelta) {
                         StopAbility();
                     }
                 }

@@ -277,6 +277,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
 
             if (m_Handler != null) {
                 for (int i = 0; i < m_InputEvents.Length; ++i) {
+                    // Only the last three input events are used on a Vive controller.
+                    if (m_InputEvents[i] == null) {
+                        continue;
+                    }
                     m_Handler.UnregisterInputEvent(m_InputEvents[i]);
                     GenericObjectPool.Return(m_InputEvents[i]);
                 }

@@ -55,10 +55,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities.Items
             var handHandler = GetComponent<HandHandler>();
             if (handHandler != null) {
                 m_Hand = handHandler.GetHandTransform(m_SlotID);
-                if (m_Hand == null) {
-                    Debug.LogError("Error: There is no hand associated with slot " + m_SlotID);
-                    Enabled = false;
-                }
+            }
+            if (m_Hand == null) {
+                Debug.LogError("Error: There is no hand associated with slot " + m_SlotID);
+                Enabled = false;
             }
 
             m_Multiplier = m_FlickDirection == StartFlickDirection.DownUp || m_FlickDirection == StartFlickDirection.RightLeft ? 1 : -1;

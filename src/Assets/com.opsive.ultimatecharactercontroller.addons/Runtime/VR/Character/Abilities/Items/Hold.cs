@@ -126,10 +126,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities.Items
 
             switch (m_OnStopAction) {
                 case StopAction.Drop:
-                    m_DropAbility.StartAbility();
+                    m_DropAbility?.StartAbility();
                     break;
                 case StopAction.Use:
-                    m_UseAbility.StartAbility();
+                    m_UseAbility?.StartAbility();
                     break;
             }
         }
