@@ -94,15 +94,19 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
             Assert.True(teleport.IsActive);
         }
 
-        [Fact]
-        public void DashMovesTowardTheTargetWithItsStateUntilItArrives()
+        [Theory]
+        [InlineData("Vertical", 0)]
+        [InlineData("Horizontal", 90)]
+        public void DashMovesTowardTheTargetWithItsStateUntilItArrives(string stick, float yaw)
         {
             var session = Aim("Dash", "Simulated Headset", "30 0 0");
             var dash = session.Scene.Locomotion.GetAbility<Dash>();
             // Fast enough that the third frame would carry the character past the target.
             dash.MoveSpeed = 0.7f;
-            Play.Commands(session, "axis Right Vertical Movement 1", "step 15", "axis Right Vertical Movement 0", "press Right Thumb Near Touch", "step 1",
+            Play.Commands(session, $"axis Right {stick} Movement 1", "step 15", $"axis Right {stick} Movement 0", "press Right Thumb Near Touch", "step 1",
                           "release Right Thumb Near Touch", "step 1");
+            // The character turns to the thumbstick's direction.
+            Play.Near(yaw, session.Scene.Character.transform.eulerAngles.y);
             Assert.Contains("DashMovement", StateManager.GetActiveStates(session.Scene.Character));
             Play.Near(dash.MoveSpeed * 2, Position(session).magnitude);
 

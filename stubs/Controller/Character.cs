@@ -255,6 +255,7 @@ namespace Opsive.UltimateCharacterController.Character
                     TryStopAbility(ability, false);
                 }
             }
+            DeltaRotation = Vector3.zero;
             foreach (var ability in m_Abilities) {
                 if (ability.IsActive) {
                     ability.Update();
@@ -263,8 +264,8 @@ namespace Opsive.UltimateCharacterController.Character
                 }
             }
 
-            // Rotation.
-            DeltaRotation = new Vector3(0, m_MovementType != null ? m_MovementType.GetDeltaYawRotation(InputVector.x, InputVector.y, m_LookVector.x, m_LookVector.y) : 0, 0);
+            // Rotation: what the abilities' Update set, plus the movement type's yaw.
+            DeltaRotation += new Vector3(0, m_MovementType != null ? m_MovementType.GetDeltaYawRotation(InputVector.x, InputVector.y, m_LookVector.x, m_LookVector.y) : 0, 0);
             ForEachActive(ability => ability.UpdateRotation());
             var rotation = DesiredRotation;
             m_DesiredRotationSet = false;
