@@ -19,25 +19,25 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.StateSystem
         public void Linker()
         {
             // GenericDelegate
-            var genericDelegate = new Shared.StateSystem.Preset.GenericDelegate<HandMovementOptions>();
-            genericDelegate.SetValue(() => { return HandMovementOptions.LeftHand; });
-            var outputValue = genericDelegate.Value;
-            genericDelegate.SetValue(value => { });
+            var handMovementOptionsDelegate = new Shared.StateSystem.Preset.GenericDelegate<HandMovementOptions>();
+            handMovementOptionsDelegate.SetValue(() => { return HandMovementOptions.LeftHand; });
+            var handMovementOptionsValue = handMovementOptionsDelegate.Value;
+            handMovementOptionsDelegate.SetValue(value => { });
             
-            var genericDelegate_539997238 = new Shared.StateSystem.Preset.GenericDelegate<ItemDefinitionStateName>();
-            genericDelegate_539997238.SetValue(() => { return default(ItemDefinitionStateName); });
-            var outputValue_539997238 = genericDelegate_539997238.Value;
-            genericDelegate_539997238.SetValue(value => { });
+            var itemDefinitionStateNameDelegate = new Shared.StateSystem.Preset.GenericDelegate<ItemDefinitionStateName>();
+            itemDefinitionStateNameDelegate.SetValue(() => { return default(ItemDefinitionStateName); });
+            var itemDefinitionStateNameValue = itemDefinitionStateNameDelegate.Value;
+            itemDefinitionStateNameDelegate.SetValue(value => { });
             
-            var genericDelegate_240148408 = new Shared.StateSystem.Preset.GenericDelegate<StopAction>();
-            genericDelegate_240148408.SetValue(() => { return StopAction.Drop; });
-            var outputValue_240148408 = genericDelegate_240148408.Value;
-            genericDelegate_240148408.SetValue(value => { });
+            var stopActionDelegate = new Shared.StateSystem.Preset.GenericDelegate<StopAction>();
+            stopActionDelegate.SetValue(() => { return StopAction.Drop; });
+            var stopActionValue = stopActionDelegate.Value;
+            stopActionDelegate.SetValue(value => { });
 
-            var genericDelegate_141214167 = new Shared.StateSystem.Preset.GenericDelegate<StartFlickDirection>();
-            genericDelegate_141214167.SetValue(() => { return StartFlickDirection.UpDown; });
-            var outputValue_141214167 = genericDelegate_141214167.Value;
-            genericDelegate_141214167.SetValue(value => { });
+            var startFlickDirectionDelegate = new Shared.StateSystem.Preset.GenericDelegate<StartFlickDirection>();
+            startFlickDirectionDelegate.SetValue(() => { return StartFlickDirection.UpDown; });
+            var startFlickDirectionValue = startFlickDirectionDelegate.Value;
+            startFlickDirectionDelegate.SetValue(value => { });
         }
     }
 }

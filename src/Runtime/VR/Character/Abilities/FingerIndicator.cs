@@ -104,9 +104,9 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
             if (m_Handler != null) {
 
                 // The hand should end up inheriting the controller's input events.
-                var isValveController = VRInputTracker.GetDeviceName().Contains("vive");
+                var isViveController = VRInputTracker.GetDeviceName().Contains("vive");
                 m_InputEvents = new ActiveInputEvent[m_Inputs.Length * 2 + 1];
-                for (int i = !isValveController ? 0 : m_InputEvents.Length - 3; i < m_InputEvents.Length - 1; i += 2) {
+                for (int i = !isViveController ? 0 : m_InputEvents.Length - 3; i < m_InputEvents.Length - 1; i += 2) {
                     m_InputEvents[i] = GenericObjectPool.Get<ActiveInputEvent>();
                     m_InputEvents[i + 1] = GenericObjectPool.Get<ActiveInputEvent>();
                     var eventName = GetEventName(i / 2);
@@ -124,7 +124,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
                 // Based on the initial input values the finger pose may need to be determined immediately.
                 var playerInput = m_Handler.gameObject.GetCachedComponent<IPlayerInput>();
                 if (playerInput != null) {
-                    if (!isValveController) {
+                    if (!isViveController) {
                         if (playerInput.GetButton(string.Format("{0} {1}", m_Prefix, m_Inputs[0]))) {
                             m_FingerStates[(int)Fingers.Index] = FingerStates.Contraction;
                         } else if (!playerInput.GetButton(string.Format("{0} {1}", m_Prefix, m_Inputs[1]))) {

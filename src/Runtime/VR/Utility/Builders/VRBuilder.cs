@@ -166,8 +166,8 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Utility.Builders
                 return false;
             }
 
-            var firstPersonBaseObject = firstPersonObjects.GetComponent<HandTracker>();
-            if (firstPersonBaseObject == null) {
+            var handTracker = firstPersonObjects.GetComponent<HandTracker>();
+            if (handTracker == null) {
                 return false;
             }
 
