@@ -75,8 +75,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character
 
             var inventory = gameObject.GetComponent<InventoryBase>();
             if (inventory != null) {
-                int slotCount = inventory.SlotCount;
-                m_EquippedItems = new CharacterItem[slotCount];
+                m_EquippedItems = new CharacterItem[inventory.SlotCount];
             }
 
             // Listen for events.
@@ -229,7 +228,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character
         /// <param name="slotID">The ID of the slot that the item was unequipped from.</param>
         private void OnUnequipItem(CharacterItem characterItem, int slotID)
         {
-            if (characterItem != (m_EquippedItems[slotID])) {
+            if (characterItem != m_EquippedItems[slotID]) {
                 return;
             }
             m_EquippedItems[slotID] = null;

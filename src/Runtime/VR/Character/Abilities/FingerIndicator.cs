@@ -86,10 +86,10 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
         {
             switch (index)
             {
-                case 0: return down ? OnIndexDown : (System.Action)OnIndexUp;
-                case 1: return down ? OnIndexNearTouchDown : (System.Action)OnIndexNearTouchUp;
-                case 2: return down ? OnThumbNearTouchDown : (System.Action)OnThumbNearTouchUp;
-                case 3: return down ? OnHandDown : (System.Action)OnHandUp;
+                case 0: return down ? OnIndexDown : OnIndexUp;
+                case 1: return down ? OnIndexNearTouchDown : OnIndexNearTouchUp;
+                case 2: return down ? OnThumbNearTouchDown : OnThumbNearTouchUp;
+                case 3: return down ? OnHandDown : OnHandUp;
                 default: return null;
             }
         }
@@ -187,7 +187,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
             int stateIndex = 0;
             for (int i = 0; i < m_FingerStates.Length; ++i) {
                 if (m_FingerStates[i] != 0) {
-                    stateIndex += ((int)m_FingerStates[i]) * (int)(Mathf.Pow(10, i));
+                    stateIndex += (int)m_FingerStates[i] * (int)Mathf.Pow(10, i);
                 }
             }
             return stateIndex;
