@@ -147,7 +147,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Character.Abilities
         }
 
         /// <summary>
-        /// The ability has such stopped.
+        /// The ability has stopped.
         /// </summary>
         /// <param name="force">Was the ability force stopped?</param>
         protected override void AbilityStopped(bool force)
