@@ -134,7 +134,7 @@ namespace Opsive.UltimateCharacterController.AddOns.VR.Example
         }
 
         /// <summary>
-        /// The abilities of the jobs. Those that would fight each other are off until turned on.
+        /// The add-on's abilities. Those that would fight each other are off until turned on.
         /// </summary>
         private Ability[] CreateAbilities(bool hands)
         {

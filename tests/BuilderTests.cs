@@ -18,7 +18,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 6 and 7: the VR builder and the first person VR movement type.
+    /// The VR builder and the first person VR movement type.
     /// </summary>
     public class BuilderTests
     {

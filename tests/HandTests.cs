@@ -9,7 +9,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 4, 5 and 8: the two tracked hands, their triggers and the throwable item's velocity.
+    /// The two tracked hands, their triggers and the throwable item's velocity.
     /// </summary>
     public class HandTests
     {

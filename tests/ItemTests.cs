@@ -9,7 +9,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 19 to 21: finger poses, flick reload and holding items.
+    /// Finger poses, flick reload and holding items.
     /// </summary>
     public class ItemTests
     {

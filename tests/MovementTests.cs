@@ -7,7 +7,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 11 to 15 and 18: the abilities that turn and move the character.
+    /// The abilities that turn and move the character.
     /// </summary>
     public class MovementTests
     {

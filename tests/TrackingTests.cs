@@ -6,7 +6,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 1 to 3: the headset's tracking, the head's pose on the VR camera and the one-hand tracker.
+    /// The headset's tracking, the head's pose on the VR camera and the one-hand tracker.
     /// </summary>
     public class TrackingTests
     {

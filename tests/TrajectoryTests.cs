@@ -6,7 +6,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 16 and 17: teleport and dash along a trajectory.
+    /// Teleport and dash along a trajectory.
     /// </summary>
     public class TrajectoryTests
     {

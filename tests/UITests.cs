@@ -6,7 +6,7 @@ using Xunit;
 namespace Opsive.UltimateCharacterController.AddOns.VR.Tests
 {
     /// <summary>
-    /// Jobs 9 and 10: the canvas that follows the VR camera and the screen fade.
+    /// The canvas that follows the VR camera and the screen fade.
     /// </summary>
     public class UITests
     {
